@@ -10,6 +10,7 @@ using System.Xml.Serialization;
 using Decal.Adapter;
 using Decal.Adapter.Wrappers;
 using Decal.Filters;
+using ControlEventArgs = Decal.Adapter.ControlEventArgs;
 
 using Microsoft.Win32;
 
