@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.Linq;
+using Decal.Adapter;
+using Decal.Adapter.Wrappers;
+using Microsoft.Win32;
+
+namespace EvviBex.Tests {
+	/// <summary>
+	/// PluginCore loaded through the stand-in host, with its settings folder pointed at a new
+	/// temporary folder through the registry value the plug-in reads.
+	/// </summary>
+	public sealed class Session : IDisposable {
+		public const int Me = 1000;
+		private const string Key = @"SOFTWARE\Decal\plugins.example";
+		public readonly string Folder;
+		public StandInHost Host;
+
+		public Session() {
+			Folder = Path.Combine(Path.GetTempPath(), "evvibex-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Folder);
+			using (RegistryKey k = Registry.LocalMachine.CreateSubKey(Key)) k.SetValue("EvviBex-SettingsFolder", Folder);
+			Load();
+		}
+
+		public void Load() {
+			Host = new StandInHost();
+			Host.Load(typeof(PluginCore));
+		}
+
+		public PluginCore Plugin { get { return (PluginCore)Host.Plugin; } }
+
+		public Session Login(int level = 60) {
+			Host.Login(Me, "Alice", "acct", "Srv", level);
+			return this;
+		}
+
+		public void Relog(int level = 60) {
+			Logoff();
+			Load();
+			Login(level);
+		}
+
+		public void Logoff() {
+			if (Host == null) return;
+			Host.Logoff();
+			Host.Unload();
+			Host = null;
+		}
+
+		public WorldObject Item(int id, ObjectClass oc, string name, int container = Me) {
+			WorldObject wo = new WorldObject(id, oc, name) { Container = container };
+			Host.Create(wo);
+			return wo;
+		}
+
+		/// <summary>Answers ID requests until none are left.</summary>
+		public void Answer() {
+			for (int i = 0; i < 50 && Host.AnswerIds() > 0; i++) { }
+		}
+
+		public string[] Chat() {
+			return Host.Actions.Calls.Where(c => c.StartsWith("AddChatText")).Select(c => c.Substring(c.IndexOf(": ") + 2)).ToArray();
+		}
+
+		public string LastChat() {
+			return Chat().LastOrDefault();
+		}
+
+		public string[] Rows(string list, int column = 1) {
+			ListWrapper l = Host.Control<ListWrapper>(list);
+			return Enumerable.Range(0, l.RowCount).Select(r => (string)l[r][column][0]).ToArray();
+		}
+
+		public void Dispose() {
+			Logoff();
+			Registry.LocalMachine.DeleteSubKeyTree(Key, false);
+			try { Directory.Delete(Folder, true); } catch (IOException) { }
+		}
+	}
+}
