@@ -335,6 +335,7 @@ namespace EvviBex {
             if (!idDataRequested.ContainsKey(guid)) {
                 idDataRequested.Add(guid, owner);
                 C.pluginHost.Actions.RequestId(guid);
+                startSecureTimer();
             }
         }
 

@@ -89,9 +89,15 @@ namespace EvviBex {
 
         public void remove(WorldObjectData wod) {
             if (items.ContainsKey(wod.Id)) {
-                // Subtracts the item's own EquipSlots, the same value Add used for items that are
-                // neither bracelets nor rings.
-                equipMask -= wod.EquipSlots;
+                // Takes away the single bit Add gave a bracelet or ring (the right one first, as it
+                // was filled last), and the item's own EquipSlots for everything else.
+                if ((wod.EquipSlots & bracelet_l) == bracelet_l) {
+                    equipMask -= (equipMask & bracelet_r) != 0 ? bracelet_r : bracelet_l;
+                } else if ((wod.EquipSlots & ring_l) == ring_l) {
+                    equipMask -= (equipMask & ring_r) != 0 ? ring_r : ring_l;
+                } else {
+                    equipMask -= wod.EquipSlots;
+                }
                 items.Remove(wod.Id);
             }
         }

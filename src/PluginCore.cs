@@ -1227,6 +1227,7 @@ namespace EvviBex {
 			chkSquelchNpcTell.Checked					= pluginSettings.chkSquelchNpcTell;
 			
 			chkTCAssumeCS.Checked						= pluginSettings.chkTCAssumeCS;
+			chkTCAssumeLevel8.Checked					= pluginSettings.chkTCAssumeLevel8;
 			chkTCIgnoreCantrips.Checked					= pluginSettings.chkTCIgnoreCantrips;
 			chkTCIgnoreCantripsForCmp.Checked			= pluginSettings.chkTCIgnoreCantripsForCmp;
 			chkTCShowBaseProts.Checked					= pluginSettings.chkTCShowBaseProts;

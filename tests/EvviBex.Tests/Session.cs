@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Decal.Adapter;
 using Decal.Adapter.Wrappers;
 using Microsoft.Win32;
@@ -70,6 +71,11 @@ namespace EvviBex.Tests {
 		public string[] Rows(string list, int column = 1) {
 			ListWrapper l = Host.Control<ListWrapper>(list);
 			return Enumerable.Range(0, l.RowCount).Select(r => (string)l[r][column][0]).ToArray();
+		}
+
+		/// <summary>A private field, for the parts that nothing outside a class reaches.</summary>
+		public static T Field<T>(object o, string name) {
+			return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
 		}
 
 		public void Dispose() {
