@@ -55,6 +55,18 @@ namespace EvviBex.Tests {
 			return wo;
 		}
 
+		/// <summary>Selects the object and clicks the button, then answers the ID requests.</summary>
+		public void Add(int id, string button = "btnGIAdd") {
+			Host.Select(id);
+			Host.Click(button);
+			Answer();
+		}
+
+		/// <summary>Runs the message loop until the condition holds, ten seconds at most.</summary>
+		public void WaitFor(Func<bool> condition) {
+			for (int i = 0; i < 100 && !condition(); i++) Host.Wait(0.1);
+		}
+
 		/// <summary>Answers ID requests until none are left.</summary>
 		public void Answer() {
 			for (int i = 0; i < 50 && Host.AnswerIds() > 0; i++) { }
