@@ -246,7 +246,7 @@ namespace EvviBex
                     // one that is larger, and while it is above the need prefer one that is
                     // smaller but still covers it. E.g. need 300 with stones 100, 400, 900 ends on
                     // 400.
-                    if (prc > 0 && ((max < 1) || (max > total && prc < max) || (max < total && prc < total && prc > max))) {
+                    if (prc > 0 && ((max < 1) || (max > total && prc < max && prc >= total) || (max < total && prc > max))) {
                         stoneID = wo.Id;
                         max = prc;
                     }
@@ -257,7 +257,7 @@ namespace EvviBex
             {
                 // On manual requests a stone short of the need by more than 250 is only moved, not
                 // used; e.g. need 300 and stone 500 passes, need 900 and stone 500 does not.
-                if (automatic || max - total <= 250)
+                if (automatic || total - max <= 250)
                 {
                     useStone = true;
                 }
