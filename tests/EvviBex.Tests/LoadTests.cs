@@ -1,4 +1,6 @@
+using System.Data.SQLite;
 using System.IO;
+using Decal.Adapter.Wrappers;
 using Xunit;
 
 namespace EvviBex.Tests {
@@ -7,12 +9,12 @@ namespace EvviBex.Tests {
 		public void LoginCreatesTheSettingsFolderDatabaseAndCharacter() {
 			using (Session s = new Session().Login()) {
 				Assert.True(File.Exists(Path.Combine(s.Folder, "Srv.sqlite")));
-				Assert.Equal(new[] { "Alice" }, s.Host.Control<Decal.Adapter.Wrappers.ChoiceWrapper>("choCISelectChar").Text);
-				Assert.Equal(7, s.Host.Control<Decal.Adapter.Wrappers.ListWrapper>("lstTCP").RowCount);
+				Assert.Equal(new[] { "Alice" }, s.Host.Control<ChoiceWrapper>("choCISelectChar").Text);
+				Assert.Equal(7, s.Host.Control<ListWrapper>("lstTCP").RowCount);
 				Assert.Contains("[EvviBex] Inventory loaded: 0 items.", s.Chat());
-				using (System.Data.SQLite.SQLiteConnection c = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(s.Folder, "Srv.sqlite"))) {
+				using (SQLiteConnection c = new SQLiteConnection("Data Source=" + Path.Combine(s.Folder, "Srv.sqlite"))) {
 					c.Open();
-					Assert.Contains("<Name>Alice</Name>", (string)new System.Data.SQLite.SQLiteCommand("SELECT data FROM stats WHERE name = 'Alice'", c).ExecuteScalar());
+					Assert.Contains("<Name>Alice</Name>", (string)new SQLiteCommand("SELECT data FROM stats WHERE name = 'Alice'", c).ExecuteScalar());
 				}
 				s.Logoff();
 				Assert.True(File.Exists(Path.Combine(s.Folder, "acct.xml")));
@@ -24,13 +26,13 @@ namespace EvviBex.Tests {
 			using (Session s = new Session().Login()) {
 				s.Host.Core.CharacterFilter.ServerPopulation = 1234;
 				s.Host.ChangeTab("nbkMain", 0);
-				Assert.Equal("There are currently 1234 players online.", s.Host.Control<Decal.Adapter.Wrappers.StaticWrapper>("txtPlayersOnline").Text);
-				s.Item(2001, Decal.Adapter.Wrappers.ObjectClass.Armor, "Plate Hauberk");
+				Assert.Equal("There are currently 1234 players online.", s.Host.Control<StaticWrapper>("txtPlayersOnline").Text);
+				s.Item(2001, ObjectClass.Armor, "Plate Hauberk");
 				s.Host.Select(2001);
 				s.Host.Click("btnGIAdd");
-				Assert.Equal("1 IDs pending", s.Host.Control<Decal.Adapter.Wrappers.StaticWrapper>("txtInfo").Text);
+				Assert.Equal("1 IDs pending", s.Host.Control<StaticWrapper>("txtInfo").Text);
 				s.Answer();
-				Assert.Equal("0 IDs pending", s.Host.Control<Decal.Adapter.Wrappers.StaticWrapper>("txtInfo").Text);
+				Assert.Equal("0 IDs pending", s.Host.Control<StaticWrapper>("txtInfo").Text);
 			}
 		}
 	}
