@@ -38,7 +38,6 @@ namespace Decal.Adapter {
 		public PluginBase Plugin { get; private set; }
 		public HostActions Actions { get { return PluginHost.Actions; } }
 		public SpellTable SpellTable { get { return Core.Filter<FileService>().SpellTable; } }
-		public IEnumerable<ControlWrapper> Controls { get { return controls.Values; } }
 
 		/// <summary>
 		/// Creates the plug-in, builds its view, fills its control references, wires its control

@@ -25,7 +25,7 @@ namespace Decal.Adapter.Wrappers {
 		public CombatState CombatMode { get; set; }
 
 		private void Record(string call) {
-			lock (Calls) Calls.Add(call);
+			Calls.Add(call);
 			if (Called != null) Called(call);
 		}
 
