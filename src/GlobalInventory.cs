@@ -364,7 +364,7 @@ namespace EvviBex {
                             return;
                         }
                         // if the owner is this person, simply remove ownership.
-                        if (owner.Equals(wod.Owner)) {
+                        if (!string.Empty.Equals(owner) && owner.Equals(wod.Owner)) {
                             wod.Owner = string.Empty;
                             this.sqlWriter.EnqueueOwnerChange(wod);
                             fireOnChange();

@@ -122,12 +122,14 @@ namespace EvviBex.Tests {
 				Assert.Empty(s.Rows("lstCI"));
 				s.Host.ChangeTab("nbkEquipment", 0);
 				Assert.Equal(new[] { "Plate Hauberk" }, s.Rows("lstGI"));
+				s.Host.SelectCell("lstGI", 0, 2);
+				Assert.Empty(s.Rows("lstGI"));
 
 				s.Item(2002, ObjectClass.Armor, "Leather Cap");
 				s.Add(2002, "btnCIAdd");
 				s.Host.Check("chkISRemoveFromBoth", true);
 				s.Host.SelectCell("lstGI", 0, 2);
-				Assert.Equal(new[] { "Plate Hauberk" }, s.Rows("lstGI"));
+				Assert.Empty(s.Rows("lstGI"));
 			}
 		}
 
