@@ -123,6 +123,8 @@ namespace EvviBex {
                     curProt = 0;
                     mul = 1;
                     w.ProtAndMultiplier(k, out curProt, out mul);
+                    // Goes on from the value an earlier pass stored, so no tink is counted twice.
+                    curProt = w.getTinkedProt(k, false);
                     // The 0.010 margin absorbs floating-point error from repeated +0.2. Slash at
                     // 1.0 with mul 1.0 takes 5 tinks to reach 2.0. With mul 1.2 it stops after 3
                     // tinks, at 1.6, because 1.8 * 1.2 = 2.16.

@@ -351,9 +351,9 @@ namespace EvviBex
                 w.Tinks++;
             }
 
-            // The cantrip BD is subtracted here whenever this condition holds, even if
-            // withCantrips was false and it was never added above.
-            if ( !iPC.pluginSettings.chkTCIgnoreCantrips || iPC.pluginSettings.chkTCIgnoreCantripsForCmp ) {
+            // The cantrip BD is subtracted only where it was added above, so the tinked max
+            // below keeps the cantrip's damage.
+            if ( withCantrips ) {
                 bdModValue-=w.CantripBD;
             }
 

@@ -37,6 +37,25 @@ namespace EvviBex.Tests {
 		}
 
 		[Fact]
+		public void IgnoredCantripsAreLeftOutOfTheCompareOrOfBoth() {
+			using (Session s = new Session().Login()) {
+				Spell(s, 1, 154, 300, "Increases a weapon's damage value by 24 points.");
+				Spell(s, 2, 323, 300, "Increases a weapon's damage value by 4 points.");
+				Sword(s, 2001, "Ancient Longsword", 11);
+				s.Host.Object(2001).Longs[(int)LongValueKey.MaxDamage] = 40;
+				s.Host.Object(2001).Spells.AddRange(new[] { 1, 2 });
+				s.Host.Check("chkTCIgnoreCantripsForCmp", true);
+				s.Add(2001, "btnTCWRequest");
+				s.Host.SelectCell("lstTCW", 0, 1);
+				Assert.EndsWith("[max: 41.77-49.00]", s.LastChat());
+				s.Host.Check("chkTCIgnoreCantrips", true);
+				s.Add(2001, "btnTCWRequest");
+				s.Host.SelectCell("lstTCW", 1, 1);
+				Assert.Contains(" for damage 36.79-44.00 [", s.LastChat());
+			}
+		}
+
+		[Fact]
 		public void TheCompareIsTheNamedEntryThenTheGenericOneAndTheImbueIsAssumed() {
 			using (Session s = new Session().Login()) {
 				Sword(s, 2001, "Plain Sword", 11);
@@ -88,6 +107,18 @@ namespace EvviBex.Tests {
 				Assert.Equal(new[] { "Olthoi Celdon Breastplate: 2xSlash 6xBludg 2xPierc" }, s.Rows("lstTCA"));
 				s.Host.SelectCell("lstTCA", 0, 1);
 				Assert.EndsWith("for buffed [1.8/1.4/2.0/0.6/0.6/0.6/0.6]", s.LastChat());
+			}
+		}
+
+		[Fact]
+		public void ArmourTinksAreCountedOnceOverThePasses() {
+			using (Session s = new Session().Login()) {
+				Breastplate(s, 2001, "Olthoi Amuli Leggings");
+				WorldObject wo = s.Host.Object(2001);
+				for (int i = 0; i < 7; i++) wo.Doubles[167772160 + i] = i == 0 ? 1.8 : 2.0;
+				s.Add(2001, "btnTCARequest");
+				s.Host.SelectCell("lstTCA", 0, 1);
+				Assert.Equal("[EvviBex] Olthoi Amuli Leggings: tink 1xSlash for buffed [2.0/2.0/2.0/2.0/2.0/2.0/2.0]", s.LastChat());
 			}
 		}
 
