@@ -122,6 +122,7 @@ namespace EvviBex.Example {
 				host.Dispatch(m);
 				break;
 			case "show": Show(host.Control(w[1])); break;
+			case "ids": host.HoldIds = w[1] == "hold"; break;
 			case "wait": host.Wait(double.Parse(w[1], CultureInfo.InvariantCulture)); break;
 			default: throw new ArgumentException("unknown command " + command);
 			}

@@ -218,12 +218,16 @@ namespace Decal.Adapter {
 			Core.EchoFilter.Raise(message);
 		}
 
+		public bool HoldIds { get; set; }
+
 		/// <summary>
 		/// Answers the ID requests made so far, as the server would: the object gets its ID data
 		/// and ChangeObject reports IdentReceived. Requests made while answering wait for the next
-		/// call. Returns how many were answered.
+		/// call. Returns how many were answered; none while HoldIds is set, as a server that does
+		/// not answer.
 		/// </summary>
 		public int AnswerIds() {
+			if (HoldIds) return 0;
 			List<int> ids = new List<int>(Actions.RequestedIds);
 			Actions.RequestedIds.Clear();
 			int now = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;

@@ -22,7 +22,7 @@ namespace Decal.Adapter.Wrappers {
 
 		public int CurrentSelection { get; set; }
 		public int BusyState { get; set; }
-		public CombatState CombatMode { get; set; }
+		public CombatState CombatMode { get; set; } = CombatState.Peace;
 
 		private void Record(string call) {
 			Calls.Add(call);
