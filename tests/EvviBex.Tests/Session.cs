@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Decal.Adapter;
 using Decal.Adapter.Wrappers;
 using Microsoft.Win32;
@@ -42,11 +43,19 @@ namespace EvviBex.Tests {
 			Login(level);
 		}
 
+		/// <summary>
+		/// Logs off and unloads, then waits for the inventory's reader thread, which closes its
+		/// database connection only after the plug-in has shut down. A connection still open when
+		/// the test domain unloads is closed by its finalizer, which can crash the test host.
+		/// </summary>
 		public void Logoff() {
 			if (Host == null) return;
+			GlobalInventory inventory = Field<GlobalInventory>(Plugin, "inventory");
+			ThreadedReader reader = inventory == null ? null : Field<ThreadedReader>(inventory, "sqlReader");
 			Host.Logoff();
 			Host.Unload();
 			Host = null;
+			if (reader != null) Field<Thread>(reader, "iReadThread").Join();
 		}
 
 		public WorldObject Item(int id, ObjectClass oc, string name, int container = Me) {
