@@ -112,6 +112,12 @@ namespace EvviBex.Tests {
 			using (Session s = new Session().Login()) {
 				s.Item(2001, ObjectClass.Armor, "Plate Hauberk");
 				s.Add(2001, "btnCIAdd");
+				// A relog loads the stored item and starts the 30 seconds between loads. From an empty
+				// database every redraw loads, and a load made while a delete is still queued for the
+				// writer reads the deleted row back.
+				s.Relog();
+				s.WaitFor(() => s.Chat().Length > 0);
+				Assert.Contains("[EvviBex] Inventory loaded: 1 items.", s.Chat());
 				s.Host.Check("chkISCanBeInBoth", true);
 				s.Host.ChangeTab("nbkMain", 2);
 				Assert.Equal(new[] { "Plate Hauberk" }, s.Rows("lstGI"));
