@@ -30,6 +30,11 @@ namespace EvviBex {
         /// owner.
         /// </summary>
         private Dictionary<int, string> idDataRequested;
+        /// <summary>
+        /// Ids deleted in this session; the reader can still return their rows while the deletes
+        /// wait for the writer, so such rows are not merged back.
+        /// </summary>
+        private List<int> removedIds;
         
         private int sortCounter;
         private int totalCountInDb;
@@ -55,6 +60,7 @@ namespace EvviBex {
             inventory = new Dictionary<int,WorldObjectData>();
             sortInfo = new SortedList<string,int>();
             idDataRequested = new Dictionary<int, string>();
+            removedIds = new List<int>();
 
             try {
                 sqlWriter = new ThreadedWriter(C.databaseFile, C.errorLogFile);
@@ -124,7 +130,9 @@ namespace EvviBex {
             // and remove.
             if (!shuttingDown && sqlReader.hasResults()) {
                 foreach (WorldObjectData wod in this.sqlReader.getResults()) {
-                    add(wod, false, false);
+                    if (!removedIds.Contains(wod.Id)) {
+                        add(wod, false, false);
+                    }
                 }
                 fireOnChange();
                 // Load is complete only once the in-memory count reaches the database count.
@@ -185,6 +193,7 @@ namespace EvviBex {
                 if (idDataRequested.ContainsKey(guid) && !inventory.ContainsKey(guid)) {
                     // it got lost, we'll insert instead..
                     WorldObjectData wod = this.createWOD(wo);
+                    removedIds.Remove(guid);
                     this.sqlWriter.EnqueueInsert(wod);
                     add(wod, false, true);
                 } else if (idDataRequested.ContainsKey(guid)) {
@@ -375,6 +384,7 @@ namespace EvviBex {
                     // ahh, now we can be pretty sure we can remove this object!
                     this.sqlWriter.EnqueueDelete(wod);
                     inventory.Remove(guid);
+                    removedIds.Add(guid);
                     // sortInfo must shrink along with inventory, or byObjectClass and the
                     // enumerator would look up missing ids.
                     sortInfo.RemoveAt(sortInfo.IndexOfValue(guid));

@@ -113,8 +113,8 @@ namespace EvviBex.Tests {
 				s.Item(2001, ObjectClass.Armor, "Plate Hauberk");
 				s.Add(2001, "btnCIAdd");
 				// A relog loads the stored item and starts the 30 seconds between loads. From an empty
-				// database every redraw loads, and a load made while a delete is still queued for the
-				// writer reads the deleted row back.
+				// database every redraw loads, and a read started before the owner change below can be
+				// merged after it and bring the old owner back.
 				s.Relog();
 				s.WaitFor(() => s.Chat().Length > 0);
 				Assert.Contains("[EvviBex] Inventory loaded: 1 items.", s.Chat());
@@ -135,6 +135,30 @@ namespace EvviBex.Tests {
 				s.Add(2002, "btnCIAdd");
 				s.Host.Check("chkISRemoveFromBoth", true);
 				s.Host.SelectCell("lstGI", 0, 2);
+				Assert.Empty(s.Rows("lstGI"));
+			}
+		}
+
+		[Fact]
+		public void ARemovedItemIsNotReadBackWhileItsDeleteWaitsForTheWriteLock() {
+			using (Session s = new Session().Login()) {
+				s.Item(2001, ObjectClass.Jewelry, "Gold Ring");
+				s.Add(2001);
+				s.WaitFor(() => 1L.Equals(DbValue(s, "SELECT COUNT(*) FROM inventory")));
+				GlobalInventory inventory = Session.Field<GlobalInventory>(s.Plugin, "inventory");
+				ThreadedReader reader = Session.Field<ThreadedReader>(inventory, "sqlReader");
+				typeof(GlobalInventory).GetField("lastLoad", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(inventory, UnixTime.NOW - 31);
+				s.Host.ChangeTab("nbkMain", 2);
+				using (SQLiteConnection writeLock = new SQLiteConnection("Data Source=" + Path.Combine(s.Folder, "Srv.sqlite"))) {
+					writeLock.Open();
+					using (SQLiteCommand cmd = new SQLiteCommand("BEGIN IMMEDIATE", writeLock)) cmd.ExecuteNonQuery();
+					s.Host.SelectCell("lstGI", 0, 2);
+					// Waits for the read's rows without running the message loop, where a load timer tick
+					// could merge them before they are seen; then runs it until a tick has merged them.
+					for (int i = 0; i < 1000 && !reader.hasResults(); i++) System.Threading.Thread.Sleep(10);
+					s.WaitFor(() => !reader.hasResults());
+				}
+				s.WaitFor(() => 0L.Equals(DbValue(s, "SELECT COUNT(*) FROM inventory")));
 				Assert.Empty(s.Rows("lstGI"));
 			}
 		}
