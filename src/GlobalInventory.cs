@@ -31,8 +31,8 @@ namespace EvviBex {
         /// </summary>
         private Dictionary<int, string> idDataRequested;
         /// <summary>
-        /// Ids deleted in this session; the reader can still return their rows while the deletes
-        /// wait for the writer, so such rows are not merged back.
+        /// Ids deleted in this session and not added back; the reader can still return their rows
+        /// while the deletes wait for the writer, so such rows are not merged back.
         /// </summary>
         private List<int> removedIds;
         
