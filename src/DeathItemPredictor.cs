@@ -75,6 +75,10 @@ namespace EvviBex {
 
         private void tryPredict() {
             PluginCore pc = PluginCore.Instance;
+            // The outstanding list is built again on every pass from what the inventory holds
+            // now, so an item that left it, or whose data came without a notification, is not
+            // waited for.
+            idRequested.Clear();
             foreach (WorldObject wo in PluginCore.Instance.worldFilter.GetInventory()) {
                 if (wo.HasIdData) {
                     if (!(inventory.Contains(wo.Id)))

@@ -45,6 +45,18 @@ namespace EvviBex.Tests {
 				Assert.Equal(Color.White, l[1][1].Color);
 				Assert.Equal(Color.Red, l[2][1].Color);
 			}
+			// An item that leaves the inventory before its ID arrives is not waited for.
+			using (Session s = new Session().Login(60)) {
+				Valued(s, 2001, ObjectClass.Armor, "Helm", 5000);
+				Valued(s, 2002, ObjectClass.Jewelry, "Ring", 3000);
+				s.Host.HoldIds = true;
+				s.Host.Click("btnDIPredict");
+				s.Host.Release(2002);
+				s.Host.HoldIds = false;
+				s.Answer();
+				Assert.Equal("[EvviBex] DI Prediction complete", s.LastChat());
+				Assert.Equal(new[] { "On death 1 you will drop the following", "Helm (5500)" }, s.Rows("lstDI"));
+			}
 		}
 
 		[Fact]
