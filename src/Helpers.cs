@@ -143,7 +143,8 @@ namespace EvviBex {
         public void Shutdown() {
             lock (lockobj) {
                 shutdown = true;
-                Monitor.Pulse(lockobj);
+                // Every waiting consumer is woken, so each one throws.
+                Monitor.PulseAll(lockobj);
             }
         }
     }

@@ -55,13 +55,18 @@ namespace EvviBex.Tests {
 
 			ThreadSafeQueue<int> waiting = new ThreadSafeQueue<int>();
 			Assert.False(waiting.TryDequeue(ref item));
-			Exception thrown = null;
-			Thread t = new Thread(() => { try { waiting.Dequeue(); } catch (Exception e) { thrown = e; } });
-			t.Start();
+			Exception[] thrown = new Exception[2];
+			Thread[] t = new Thread[2];
+			for (int i = 0; i < 2; i++) {
+				int n = i;
+				t[n] = new Thread(() => { try { waiting.Dequeue(); } catch (Exception e) { thrown[n] = e; } }) { IsBackground = true };
+				t[n].Start();
+			}
 			Thread.Sleep(100);
 			waiting.Shutdown();
-			Assert.True(t.Join(5000));
-			Assert.Equal("Queue shutdown", thrown.Message);
+			Assert.True(t[0].Join(5000) && t[1].Join(5000));
+			Assert.Equal("Queue shutdown", thrown[0].Message);
+			Assert.Equal("Queue shutdown", thrown[1].Message);
 		}
 	}
 }
