@@ -454,9 +454,9 @@ namespace EvviBex
             if (WorldObjectInfo.isDeathItem(Name))
                 return true;
 
-            // Inscription is only set when the item has id data, so on other instances this line
-            // is reached with a null inscription.
-            string strInscription = Inscription.Trim().ToLower();
+            // Inscription is only set when the item has id data; on other instances it is null and
+            // read as empty.
+            string strInscription = (Inscription ?? string.Empty).Trim().ToLower();
             return (strInscription.Equals("di") || strInscription.Equals("death item") || strInscription.Equals("deathitem"));
         }
 

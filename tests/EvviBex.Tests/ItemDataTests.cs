@@ -96,6 +96,7 @@ namespace EvviBex.Tests {
 				Assert.True(new WorldObjectData(ring).isDeathItem());
 				Assert.Equal(275, new WorldObjectData(gems).DropValue);
 				Assert.False(new WorldObjectData(gems).isDeathItem());
+				Assert.False(new WorldObjectData(s.Item(2004, ObjectClass.Armor, "Helm")).isDeathItem());
 			}
 		}
 
