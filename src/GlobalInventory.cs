@@ -75,12 +75,13 @@ namespace EvviBex {
         // ok, initialize all connections.
         private bool ensureConnection() {
             if (connection == null) {
+                SQLiteConnection newConnection = new SQLiteConnection();
                 try {
-                    SQLiteConnection newConnection = new SQLiteConnection();
                     newConnection.ConnectionString = "Data Source=" + PluginCore.Instance.databaseFile;
                     newConnection.Open();
                     connection = newConnection;
                 } catch (Exception e) {
+                    newConnection.Dispose();
                     PluginCore.Instance.WriteError(e);
                     return false;
                 }
@@ -138,7 +139,9 @@ namespace EvviBex {
                 // Load is complete only once the in-memory count reaches the database count.
                 if (totalCountInDb > 0 && totalCountInDb == inventory.Count) {
                     // I want to know when we have completed the load.
-                    onLoadComplete(this);
+                    if (onLoadComplete != null) {
+                        onLoadComplete(this);
+                    }
                 }
 
             }
