@@ -1103,11 +1103,12 @@ namespace EvviBex {
                 // The character record is replaced by deleting any row with this name and then
                 // inserting a new one, so each name has at most one row.
                 CharacterStats cs = new CharacterStats(charFilter);
-                SQLiteCommand cmd = dbCon.CreateCommand();
-                cmd.CommandText = "DELETE FROM stats WHERE name = @name; INSERT INTO stats (name, data) VALUES (@name, @data);";
-                cmd.Parameters.Add(new SQLiteParameter("@name", charFilter.Name));
-                cmd.Parameters.Add(new SQLiteParameter("@data", cs.toXML()));
-                cmd.ExecuteNonQuery();
+                using (SQLiteCommand cmd = dbCon.CreateCommand()) {
+                    cmd.CommandText = "DELETE FROM stats WHERE name = @name; INSERT INTO stats (name, data) VALUES (@name, @data);";
+                    cmd.Parameters.Add(new SQLiteParameter("@name", charFilter.Name));
+                    cmd.Parameters.Add(new SQLiteParameter("@data", cs.toXML()));
+                    cmd.ExecuteNonQuery();
+                }
             }
         }
 
@@ -1115,17 +1116,18 @@ namespace EvviBex {
             if (ensureDbCon()) {
                 XmlSerializer ser = new XmlSerializer(typeof(CharacterStats));
                 try {
-                    SQLiteCommand cmd = dbCon.CreateCommand();
-                    cmd.CommandText = "SELECT * FROM stats WHERE name = @name LIMIT 1";
-                    cmd.Parameters.Add(new SQLiteParameter("@name", name));
-                    using (SQLiteDataReader rdr = cmd.ExecuteReader()) {
-                        if (rdr.Read()) {
-                            try {
-                                // A row whose stored XML fails to deserialize is logged and the
-                                // method returns null, the same as when no row exists.
-                                return (CharacterStats)ser.Deserialize(new StringReader((string)rdr["data"]));
-                            } catch (Exception e) {
-                                WriteError(e);
+                    using (SQLiteCommand cmd = dbCon.CreateCommand()) {
+                        cmd.CommandText = "SELECT * FROM stats WHERE name = @name LIMIT 1";
+                        cmd.Parameters.Add(new SQLiteParameter("@name", name));
+                        using (SQLiteDataReader rdr = cmd.ExecuteReader()) {
+                            if (rdr.Read()) {
+                                try {
+                                    // A row whose stored XML fails to deserialize is logged and the
+                                    // method returns null, the same as when no row exists.
+                                    return (CharacterStats)ser.Deserialize(new StringReader((string)rdr["data"]));
+                                } catch (Exception e) {
+                                    WriteError(e);
+                                }
                             }
                         }
                     }

@@ -41,13 +41,14 @@ namespace EvviBex
         private bool ensureConnection( )
         {
             if ( connection == null ) {
+                s3.SQLiteConnection newConnection = new s3.SQLiteConnection();
                 try {
-                    s3.SQLiteConnection newConnection = new s3.SQLiteConnection();
                     newConnection.ConnectionString = "Data Source=" + dataFile;
                     newConnection.Open();
                     connection = newConnection;
                 }
                 catch ( System.Exception e ) {
+                    newConnection.Dispose();
                     PluginCore.Instance.WriteError( e );
                     return false;
                 }

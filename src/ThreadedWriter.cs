@@ -37,13 +37,14 @@ namespace EvviBex {
             // The connection is opened lazily on the calling thread, and commands are created on
             // it there, then run on the writer thread.
             if ( connection == null ) {
+                s3.SQLiteConnection newConnection = new s3.SQLiteConnection();
                 try {
-                    s3.SQLiteConnection newConnection = new s3.SQLiteConnection();
                     newConnection.ConnectionString = "Data Source=" + dataFile;
                     newConnection.Open();
                     connection = newConnection;
                 }
                 catch ( System.Exception e ) {
+                    newConnection.Dispose();
                     PluginCore.Instance.WriteError( e );
                     return false;
                 }
@@ -266,9 +267,8 @@ namespace EvviBex {
                 cmdlog.Add( cmd.CommandText );
                 foreach ( s3.SQLiteParameter param in cmd.Parameters ) {
                     cmdlog.Add( param.ParameterName );
-                    // A parameter with a null value would make this ToString throw inside the
-                    // catch.
-                    cmdlog.Add( param.Value.ToString() );
+                    // A parameter with a null value is logged as an empty string.
+                    cmdlog.Add( System.Convert.ToString( param.Value ) );
                 }
 
                 ErrorLogging.LogError(errorLog, new System.Exception(
