@@ -204,7 +204,7 @@ namespace EvviBex
             if ( secureTimer == null ) {
                 secureTimer = new System.Windows.Forms.Timer();
                 secureTimer.Interval = 5000;
-                secureTimer.Tick += new System.EventHandler(this.secureTimerMSU_Tick);
+                secureTimer.Tick += new System.EventHandler(this.secureTimerWT_Tick);
             }
 
             if ( !secureTimer.Enabled )  secureTimer.Start();
@@ -216,7 +216,7 @@ namespace EvviBex
         /// is already true). This is used in case of a missed
         /// ID packet that the analysis is waiting for.
         /// </summary>
-        public void secureTimerMSU_Tick( object sender, System.EventArgs e )
+        public void secureTimerWT_Tick( object sender, System.EventArgs e )
         {
             if ( idRequested.Count == 0 ) {
                 exitSecureTimer();
