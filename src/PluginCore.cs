@@ -545,22 +545,22 @@ namespace EvviBex {
 		private void redrawVisibleInventoryTab() {
 			// Tab 0 shows the server population, and tab 2 is the equipment notebook. Only the
 			// visible sub-tab is redrawn.
-			if (nbkMain.ActiveTab == 0) {
+			if (nbkMain.ActiveTab == (int)eNbkMain.Main) {
 				txtPlayersOnline.Text = String.Format("There are currently {0} players online.", Core.CharacterFilter.ServerPopulation);
-			} else if (nbkMain.ActiveTab == 2) {
-				if (nbkEquipment.ActiveTab == 0) {
-					if (nbkGI.ActiveTab == 0) {
+			} else if (nbkMain.ActiveTab == (int)eNbkMain.Equipment) {
+				if (nbkEquipment.ActiveTab == (int)eNbkEquipment.Global) {
+					if (nbkGI.ActiveTab == (int)eNbkBelowEquipment.unfiltered) {
 						redrawGIunfiltered();
-					} else if (nbkGI.ActiveTab == 1) {
+					} else if (nbkGI.ActiveTab == (int)eNbkBelowEquipment.filtered) {
 						redrawGIfiltered();
 					}
-				} else if (nbkEquipment.ActiveTab == 1) {
-					if (nbkCI.ActiveTab == 0) {
+				} else if (nbkEquipment.ActiveTab == (int)eNbkEquipment.Char) {
+					if (nbkCI.ActiveTab == (int)eNbkBelowEquipment.unfiltered) {
 						redrawCIunfiltered();
-					} else if (nbkCI.ActiveTab == 1) {
+					} else if (nbkCI.ActiveTab == (int)eNbkBelowEquipment.filtered) {
 						redrawCIfiltered();
 					}
-				} else if (nbkEquipment.ActiveTab == 2) {
+				} else if (nbkEquipment.ActiveTab == (int)eNbkEquipment.PaperDoll) {
 					redrawPD();
 				}
 			}
@@ -747,7 +747,7 @@ namespace EvviBex {
 			// every list icon in this file.
 			weapList.listWrapper[row][0][1] = wtd.wod.Icon | 0x06000000;
 			weapList.listWrapper[row][1][0] = String.Format("{0}: {1} Iron, {2} Granite", wtd.wod.Name, wtd.weapon.IronTinks, wtd.weapon.GraniteTinks);
-			weapList.listWrapper[row][2][1] = 100667896;
+			weapList.listWrapper[row][2][1] = (int)eIconIds.ApplyRedDenied | 0x06000000;
 		}
 		
 		/// <summary>
@@ -936,9 +936,9 @@ namespace EvviBex {
 				// those columns into moves.
 				lstTCP[row][0][1] = getIconIdForDamageString(arr[i]) | 0x06000000;
 				lstTCP[row][1][0] = arr[i];
-				lstTCP[row][2][1] = 100673788;
+				lstTCP[row][2][1] = (int)eIconIds.ArrowGreenUp | 0x06000000;
 				lstTCP[row][3][0] = "";
-				lstTCP[row][4][1] = 100673789;
+				lstTCP[row][4][1] = (int)eIconIds.ArrowRedDown | 0x06000000;
 			}
 		}
 
@@ -1016,7 +1016,7 @@ namespace EvviBex {
 			
 			armList.listWrapper[row][0][1] = ctd.wod.Icon | 0x06000000;
 			armList.listWrapper[row][1][0] = String.Format("{0}: {1}", ctd.wod.Name, ctd.TinkString());
-			armList.listWrapper[row][2][1] = 100667896;
+			armList.listWrapper[row][2][1] = (int)eIconIds.ApplyRedDenied | 0x06000000;
 		}
 
 		private void removeArmorTink(int row) {
@@ -1070,19 +1070,19 @@ namespace EvviBex {
 			switch(c)
 			{
 				case 's':
-					return 6442;
+					return (int)eIconIds.DamageSlash;
 				case 'p':
-					return 6443;
+					return (int)eIconIds.DamagePierc;
 				case 'b':
-					return 6441;
+					return (int)eIconIds.DamageBludg;
 				case 'f':
-					return 4980;
+					return (int)eIconIds.DamageFire;
 				case 'c':
-					return 4985;
+					return (int)eIconIds.DamageCold;
 				case 'a':
-					return 5038;
+					return (int)eIconIds.DamageAcid;
 				case 'l':
-					return 5037;
+					return (int)eIconIds.DamageLight;
 				default:
 					return 0;
 			}
@@ -1184,9 +1184,9 @@ namespace EvviBex {
 		
 		private void addWatcherPublic(string s) {
 			Regex r = new Regex(@"^(?<who>[^,]+) says, ", RegexOptions.IgnoreCase);
-			// Public NPC speech is watched on colors 12 and 2, using the same regex.
-			chatWatcher.Add(new ChatWatcher(r, s, 12, true));
-			chatWatcher.Add(new ChatWatcher(r, s, 2,  true));
+			// Public NPC speech is watched on the grey and white colors, using the same regex.
+			chatWatcher.Add(new ChatWatcher(r, s, (int)eChatColors.Grey, true));
+			chatWatcher.Add(new ChatWatcher(r, s, (int)eChatColors.White, true));
 		}
 		
 		private void addWatcherTell(string s) {
@@ -1359,7 +1359,7 @@ namespace EvviBex {
 		/// </summary>
 		public void WriteToChat(string message) {
 			int chatTarget = 0x01;
-			int chatColor = 0x07;
+			int chatColor = (int)eChatColors.DarkBlue;
 			
 			if(pluginSettings != null) {
 				// choChatTarget is stored zero-based, while the chat target passed to AddChatText
@@ -1367,11 +1367,11 @@ namespace EvviBex {
 				// index 0 and any other index keep the default color 7.
 				chatTarget = pluginSettings.choChatTarget + 1;
 				switch(pluginSettings.choChatColor) {
-					case 0x01:		chatColor = 0x01;	break;
-					case 0x02:		chatColor = 0x02;	break;
-					case 0x03:		chatColor = 0x05;	break;
-					case 0x04:		chatColor = 0x06;	break;
-					case 0x05:		chatColor = 0x0C;	break;
+					case 0x01:		chatColor = (int)eChatColors.Green;		break;
+					case 0x02:		chatColor = (int)eChatColors.White;		break;
+					case 0x03:		chatColor = (int)eChatColors.Purple;	break;
+					case 0x04:		chatColor = (int)eChatColors.Red;		break;
+					case 0x05:		chatColor = (int)eChatColors.Grey;		break;
 				}
 			}
 			
@@ -2281,7 +2281,7 @@ namespace EvviBex {
 						if (kvp.Value.Owner.Equals(String.Empty) || kvp.Value.Owner.Equals(charName)) {
 							if (paperDoll.Accepts(kvp.Value)) {
 								if (r == null || r.IsMatch(kvp.Value.getFullInfo())) {
-									drawWorldObjectData(kvp.Value, wodList, 4601);
+									drawWorldObjectData(kvp.Value, wodList, (int)eIconIds.ApplyGreenOk);
 								}
 							}
 						}
@@ -2306,7 +2306,7 @@ namespace EvviBex {
 				}
 				
 				foreach (KeyValuePair<string, WorldObjectData> kvp in sorted) {
-					drawWorldObjectData(kvp.Value, wodList, 4600);
+					drawWorldObjectData(kvp.Value, wodList, (int)eIconIds.ApplyRedDenied);
 				}
 				
 				wodList.jump(startAt);
@@ -2323,9 +2323,9 @@ namespace EvviBex {
 				foreach (WorldObjectData wod in paperDoll.getItems()) { // Iterate items
 					foreach (int spellId in wod.SpellIds) { // Iterate spells
 						Spell s = spellTable.GetById(spellId);
-						// Spells from schools 1 and 3 are left out. The key is school, name and
-						// id, which groups spells by school and removes duplicates across items.
-						if (s != null && s.School.Id != 3 && s.School.Id != 1) {
+						// War and Item spells are left out. The key is school, name and id, which
+						// groups spells by school and removes duplicates across items.
+						if (s != null && s.School.Id != (int)eSchoolId.Item && s.School.Id != (int)eSchoolId.War) {
 							string key = String.Format("{0}::{1}::{2}", s.School.Id, s.Name, s.Id);
 							if (!sorted.ContainsKey(key)) {
 								sorted.Add(key, s);
@@ -2346,7 +2346,7 @@ namespace EvviBex {
 		}
 		
 		private void drawWorldObjectData(WorldObjectData wod, WODListWrapper lw) {
-			drawWorldObjectData(wod, lw, 4600, wod.getShortInfo());
+			drawWorldObjectData(wod, lw, (int)eIconIds.ApplyRedDenied, wod.getShortInfo());
 		}
 		
 		private void drawWorldObjectData(WorldObjectData wod, WODListWrapper lw, int activityIcon) {
@@ -2354,7 +2354,7 @@ namespace EvviBex {
 		}
 		
 		private void drawWorldObjectData(WorldObjectData wod, WODListWrapper lw, string label) {
-			drawWorldObjectData(wod, lw, 4600, label);
+			drawWorldObjectData(wod, lw, (int)eIconIds.ApplyRedDenied, label);
 		}
 		
 		private void drawWorldObjectData(WorldObjectData wod, WODListWrapper lw, int activityIcon, string label) {

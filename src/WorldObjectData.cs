@@ -426,7 +426,7 @@ namespace EvviBex
                         double prozent = Convert.ToDouble(m.Groups[1].ToString());
                         factor += prozent / 100;
                         if (null != h)
-                            h.Actions.AddChatText(string.Format("{0}, {1}, {2}, {3}", kv.Value.Name, prozent, factor, prop), 5, 1);
+                            h.Actions.AddChatText(string.Format("{0}, {1}, {2}, {3}", kv.Value.Name, prozent, factor, prop), (int)eChatColors.Purple, 1);
                     }
                 }
             }
