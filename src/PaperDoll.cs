@@ -11,10 +11,10 @@ namespace EvviBex {
         int equipMask;
         Dictionary<int, WorldObjectData> items;
 
-        int bracelet_l = 131072;
-        int bracelet_r = 65536;
-        int ring_l = 524288;
-        int ring_r = 262144;
+        int bracelet_l = (int)eEquipMask.bracelet_left;
+        int bracelet_r = (int)eEquipMask.bracelet_right;
+        int ring_l = (int)eEquipMask.ring_left;
+        int ring_r = (int)eEquipMask.ring_right;
 
         public PaperDoll() {
             this.equipMask = 0;
@@ -124,56 +124,56 @@ namespace EvviBex {
                     retval.Add(ring_r);
                     return retval;
                 }
-                if ((wod.EquipSlots & 0x000100) == 0x000100) {
-                    retval.Add(0x000100);
+                if ((wod.EquipSlots & (int)eEquipMask.feet) == (int)eEquipMask.feet) {
+                    retval.Add((int)eEquipMask.feet);
                 }
-                if ((wod.EquipSlots & 0x000020) == 0x000020) {
-                    retval.Add(0x000020);
+                if ((wod.EquipSlots & (int)eEquipMask.hands) == (int)eEquipMask.hands) {
+                    retval.Add((int)eEquipMask.hands);
                 }
-                if ((wod.EquipSlots & 0x000001) == 0x000001) {
-                    retval.Add(0x000001);
+                if ((wod.EquipSlots & (int)eEquipMask.head) == (int)eEquipMask.head) {
+                    retval.Add((int)eEquipMask.head);
                 }
-                if ((wod.EquipSlots & 0x008000) == 0x008000) {
-                    retval.Add(0x008000);
+                if ((wod.EquipSlots & (int)eEquipMask.necklace) == (int)eEquipMask.necklace) {
+                    retval.Add((int)eEquipMask.necklace);
                 }
-                if ((wod.EquipSlots & 0x000400) == 0x000400) {
-                    retval.Add(0x000400);
+                if ((wod.EquipSlots & (int)eEquipMask.outerwear_abdomen) == (int)eEquipMask.outerwear_abdomen) {
+                    retval.Add((int)eEquipMask.outerwear_abdomen);
                 }
-                if ((wod.EquipSlots & 0x000200) == 0x000200) {
-                    retval.Add(0x000200);
+                if ((wod.EquipSlots & (int)eEquipMask.outerwear_chest) == (int)eEquipMask.outerwear_chest) {
+                    retval.Add((int)eEquipMask.outerwear_chest);
                 }
-                if ((wod.EquipSlots & 0x001000) == 0x001000) {
-                    retval.Add(0x001000);
+                if ((wod.EquipSlots & (int)eEquipMask.outerwear_lower_arms) == (int)eEquipMask.outerwear_lower_arms) {
+                    retval.Add((int)eEquipMask.outerwear_lower_arms);
                 }
-                if ((wod.EquipSlots & 0x004000) == 0x004000) {
-                    retval.Add(0x004000);
+                if ((wod.EquipSlots & (int)eEquipMask.outerwear_lower_legs) == (int)eEquipMask.outerwear_lower_legs) {
+                    retval.Add((int)eEquipMask.outerwear_lower_legs);
                 }
-                if ((wod.EquipSlots & 0x000800) == 0x000800) {
-                    retval.Add(0x000800);
+                if ((wod.EquipSlots & (int)eEquipMask.outerwear_upper_arms) == (int)eEquipMask.outerwear_upper_arms) {
+                    retval.Add((int)eEquipMask.outerwear_upper_arms);
                 }
-                if ((wod.EquipSlots & 0x002000) == 0x002000) {
-                    retval.Add(0x002000);
+                if ((wod.EquipSlots & (int)eEquipMask.outerwear_upper_legs) == (int)eEquipMask.outerwear_upper_legs) {
+                    retval.Add((int)eEquipMask.outerwear_upper_legs);
                 }
-                if ((wod.EquipSlots & 0x004000000) == 0x004000000) {
-                    retval.Add(0x004000000);
+                if ((wod.EquipSlots & (int)eEquipMask.trinket) == (int)eEquipMask.trinket) {
+                    retval.Add((int)eEquipMask.trinket);
                 }
-                if ((wod.EquipSlots & 0x000004) == 0x000004) {
-                    retval.Add(0x000004);
+                if ((wod.EquipSlots & (int)eEquipMask.underwear_abdomen) == (int)eEquipMask.underwear_abdomen) {
+                    retval.Add((int)eEquipMask.underwear_abdomen);
                 }
-                if ((wod.EquipSlots & 0x000002) == 0x000002) {
-                    retval.Add(0x000002);
+                if ((wod.EquipSlots & (int)eEquipMask.underwear_chest) == (int)eEquipMask.underwear_chest) {
+                    retval.Add((int)eEquipMask.underwear_chest);
                 }
-                if ((wod.EquipSlots & 0x000010) == 0x000010) {
-                    retval.Add(0x000010);
+                if ((wod.EquipSlots & (int)eEquipMask.underwear_lower_arms) == (int)eEquipMask.underwear_lower_arms) {
+                    retval.Add((int)eEquipMask.underwear_lower_arms);
                 }
-                if ((wod.EquipSlots & 0x000080) == 0x000080) {
-                    retval.Add(0x000080);
+                if ((wod.EquipSlots & (int)eEquipMask.underwear_lower_legs) == (int)eEquipMask.underwear_lower_legs) {
+                    retval.Add((int)eEquipMask.underwear_lower_legs);
                 }
-                if ((wod.EquipSlots & 0x000008) == 0x000008) {
-                    retval.Add(0x000008);
+                if ((wod.EquipSlots & (int)eEquipMask.underwear_upper_arms) == (int)eEquipMask.underwear_upper_arms) {
+                    retval.Add((int)eEquipMask.underwear_upper_arms);
                 }
-                if ((wod.EquipSlots & 0x000040) == 0x000040) {
-                    retval.Add(0x000040);
+                if ((wod.EquipSlots & (int)eEquipMask.underwear_upper_legs) == (int)eEquipMask.underwear_upper_legs) {
+                    retval.Add((int)eEquipMask.underwear_upper_legs);
                 }
             }
             return retval;
