@@ -47,16 +47,16 @@ namespace EvviBex
                 (regex2 == null || regex2.IsMatch(txt)))
             {
                 // regex1 must define a group named "who".
-                string tmp = regex1.Match(txt).Result("${who}").Trim();
+                string speaker = regex1.Match(txt).Result("${who}").Trim();
                 // A speaker given as a tell link is a player, so the name is taken from inside the
                 // link; any other speaker is flagged as an NPC.
-                if (linkRegex.IsMatch(tmp))
+                if (linkRegex.IsMatch(speaker))
                 {
-                    cwr.who = linkRegex.Match(tmp).Result("${who}").Trim();
+                    cwr.who = linkRegex.Match(speaker).Result("${who}").Trim();
                 }
                 else
                 {
-                    cwr.who = tmp;
+                    cwr.who = speaker;
                     cwr.npc = true;
                 }
             }

@@ -178,9 +178,9 @@ namespace EvviBex {
                     }
                 }
                 int p = 0;
-                foreach (KeyValuePair<string, WorldObjectData> tmp in subSortTmp) {
-                    done.Add(tmp.Value.Id);
-                    output.Add(tmp.Key, tmp.Value);
+                foreach (KeyValuePair<string, WorldObjectData> entry in subSortTmp) {
+                    done.Add(entry.Value.Id);
+                    output.Add(entry.Key, entry.Value);
                     // p is incremented before the compare, so exactly amountToLose items are
                     // taken, or fewer if the round has fewer.
                     if (++p >= amountToLose)
@@ -203,13 +203,13 @@ namespace EvviBex {
             if (pc.charFilter.Level < 11)
                 return 0;
 
-            double unprt;
+            double unprotected;
             if (pc.pluginSettings.chkDIOldMethod)
-                unprt = Math.Min(15, pc.charFilter.Level / 10 + 2);
+                unprotected = Math.Min(15, pc.charFilter.Level / 10 + 2);
             else
-                unprt = Math.Min(15, pc.charFilter.Level / 20 + 2) - (pc.ClutchOfMiserAugs * 5);
+                unprotected = Math.Min(15, pc.charFilter.Level / 20 + 2) - (pc.ClutchOfMiserAugs * 5);
 
-            return Math.Max(0, (int)Math.Min(15, Math.Floor(unprt)));
+            return Math.Max(0, (int)Math.Min(15, Math.Floor(unprotected)));
         }
 
         private void startSecureTimer() {

@@ -297,9 +297,9 @@ namespace EvviBex {
             // lets determine the owner of this object.
             WorldObjectData wod = new WorldObjectData(wo);
             if (idDataRequested.ContainsKey(wod.Id)) {
-                string tmp = idDataRequested[wod.Id];
-                if (!String.Empty.Equals(tmp)) {
-                    wod.Owner = tmp;
+                string owner = idDataRequested[wod.Id];
+                if (!String.Empty.Equals(owner)) {
+                    wod.Owner = owner;
                 }
             }
             return wod;

@@ -25,11 +25,11 @@ namespace EvviBex {
         /// refilling.
         /// </summary>
         public int clear() {
-            int tmp = listWrapper.ScrollPosition;
+            int position = listWrapper.ScrollPosition;
             rowKeys.Clear();
             rowData.Clear();
             listWrapper.Clear();
-            return tmp;
+            return position;
         }
 
         public void jump(int pos) {

@@ -241,14 +241,14 @@ namespace EvviBex
                 WorldObject wo = core.worldFilter[kvp.Key];
                 if (wo != null)
                 {
-                    int prc = wo.Values(LongValueKey.CurrentMana, 0);
+                    int mana = wo.Values(LongValueKey.CurrentMana, 0);
                     // Picks a stone: any stone first, then while the best is below the need prefer
                     // one that is larger, and while it is above the need prefer one that is
                     // smaller but still covers it. E.g. need 300 with stones 100, 400, 900 ends on
                     // 400.
-                    if (prc > 0 && ((max < 1) || (max > total && prc < max && prc >= total) || (max < total && prc > max))) {
+                    if (mana > 0 && ((max < 1) || (max > total && mana < max && mana >= total) || (max < total && mana > max))) {
                         stoneID = wo.Id;
-                        max = prc;
+                        max = mana;
                     }
                 }
             }
@@ -409,9 +409,9 @@ namespace EvviBex
                     else if (wo.Values(LongValueKey.EquippedSlots, 0) > 0)
                     {
                         int max = wo.Values(LongValueKey.MaximumMana, 0);
-                        int prc = wo.Values(LongValueKey.CurrentMana, 0);
-                        if (prc > 0 && max > 0 && prc < max &&
-                            prc < 50)
+                        int mana = wo.Values(LongValueKey.CurrentMana, 0);
+                        if (mana > 0 && max > 0 && mana < max &&
+                            mana < 50)
                         {
                             // Later matches in the same pass are refused because waiting is now
                             // set.

@@ -1566,9 +1566,9 @@ namespace EvviBex {
 			try {
 				RegistryKey rkDecal = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Decal\plugins.example");
 				if (rkDecal != null) {
-					object foo = rkDecal.GetValue("EvviBex-SettingsFolder");
-					if (foo != null) {
-						string s = foo.ToString().Trim();
+					object value = rkDecal.GetValue("EvviBex-SettingsFolder");
+					if (value != null) {
+						string s = value.ToString().Trim();
 						if (Directory.Exists(s)) {
 							settingsFolderReg = s;
 						}
