@@ -117,11 +117,9 @@ namespace EvviBex {
                     // The lowercased first letter of each importance entry selects the damage
                     // type, with 'c' for frost. ArmorTinks is keyed by the full entry string, not
                     // by the letter.
-                    k = (char)impOrder[i].ToLower().ToCharArray().GetValue(0);
+                    k = impOrder[i].ToLower()[0];
                     // Bludgeon, pierce and slash gain 0.2 per tink; the other types gain 0.4.
                     step = (k == 'b' || k == 'p' || k == 's' ? 0.2 : 0.4);
-                    curProt = 0;
-                    mul = 1;
                     w.ProtAndMultiplier(k, out curProt, out mul);
                     // Goes on from the value an earlier pass stored, so no tink is counted twice.
                     curProt = w.getTinkedProt(k, false);

@@ -273,7 +273,7 @@ namespace EvviBex
             // than using it.
             if (automatic && !core.pluginSettings.chkUseManaStone)
             {
-                moveStone = moveStone ? true : useStone;
+                moveStone = moveStone || useStone;
                 useStone = false;
             }
 

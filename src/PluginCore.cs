@@ -1066,7 +1066,7 @@ namespace EvviBex {
 		{
 			// Only the first letter of the damage name picks the icon; unknown letters give icon
 			// 0. An empty string throws here.
-			char c = (char)d.ToLower().ToCharArray().GetValue(0);
+			char c = d.ToLower()[0];
 			switch(c)
 			{
 				case 's':

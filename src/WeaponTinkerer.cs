@@ -155,8 +155,7 @@ namespace EvviBex
             // once.
             if ( idRequested.Contains( guid ) ) return;
 
-            Decal.Adapter.Wrappers.WorldObject wo;
-            wo = PluginCore.Instance.worldFilter[guid];
+            Decal.Adapter.Wrappers.WorldObject wo = PluginCore.Instance.worldFilter[guid];
 
             if ( wo == null ) return;
             // Only melee weapons are accepted, and only those reach the timer and the ID request.

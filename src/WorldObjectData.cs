@@ -124,13 +124,13 @@ namespace EvviBex
                 {
 
                     AL = wo.Values(LongValueKey.ArmorLevel, 0);					// 28
-                    AcidP = wo.Values((DoubleValueKey)167772163, (double)0.0);
-                    BludgP = wo.Values((DoubleValueKey)167772162, (double)0.0);
-                    FireP = wo.Values((DoubleValueKey)167772165, (double)0.0);
-                    FrostP = wo.Values((DoubleValueKey)167772166, (double)0.0);
-                    LightP = wo.Values((DoubleValueKey)167772164, (double)0.0);
-                    PiercP = wo.Values((DoubleValueKey)167772161, (double)0.0);
-                    SlashP = wo.Values((DoubleValueKey)167772160, (double)0.0);
+                    AcidP = wo.Values((DoubleValueKey)167772163, 0.0);
+                    BludgP = wo.Values((DoubleValueKey)167772162, 0.0);
+                    FireP = wo.Values((DoubleValueKey)167772165, 0.0);
+                    FrostP = wo.Values((DoubleValueKey)167772166, 0.0);
+                    LightP = wo.Values((DoubleValueKey)167772164, 0.0);
+                    PiercP = wo.Values((DoubleValueKey)167772161, 0.0);
+                    SlashP = wo.Values((DoubleValueKey)167772160, 0.0);
                 }
 
                 EquipSlots = wo.Values(LongValueKey.EquipableSlots, 0);
@@ -151,7 +151,7 @@ namespace EvviBex
                 Tinks = wo.Values(LongValueKey.NumberTimesTinkered, 0);				// 171
                 Work = wo.Values(LongValueKey.Workmanship, 0);						// 105
 
-                SalvageWork = wo.Values((DoubleValueKey)167772169, (double)0.0);
+                SalvageWork = wo.Values((DoubleValueKey)167772169, 0.0);
 
                 if (ObjCls == ObjectClass.MissileWeapon ||
                     ObjCls == ObjectClass.MeleeWeapon ||
@@ -161,17 +161,17 @@ namespace EvviBex
                     DamageType = wo.Values(LongValueKey.DamageType, 0);
                     ElementalDmgBonus = wo.Values(LongValueKey.ElementalDmgBonus, 0);	// 204
                     ElementalDmgType = wo.Values(LongValueKey.WandElemDmgType, 0);			// 45
-                    AttackBonus = wo.Values((DoubleValueKey)167772172, (double)0.0);
-                    DamageBonus = wo.Values((DoubleValueKey)167772174, (double)0.0);
-                    ElementalDmg = wo.Values((DoubleValueKey)152, (double)0.0);		// 152
-                    MagicDBonus = wo.Values(DoubleValueKey.MagicDBonus, (double)0.0);	// 150
+                    AttackBonus = wo.Values((DoubleValueKey)167772172, 0.0);
+                    DamageBonus = wo.Values((DoubleValueKey)167772174, 0.0);
+                    ElementalDmg = wo.Values((DoubleValueKey)152, 0.0);		// 152
+                    MagicDBonus = wo.Values(DoubleValueKey.MagicDBonus, 0.0);	// 150
                     // The absolute value is stored, so ManaCBonus is never negative and the
                     // display can treat it as a plain positive percentage.
-                    ManaCBonus = Math.Abs(wo.Values(DoubleValueKey.ManaCBonus, (double)0.0)); // 144
+                    ManaCBonus = Math.Abs(wo.Values(DoubleValueKey.ManaCBonus, 0.0)); // 144
                     MaxDamage = wo.Values(LongValueKey.MaxDamage, 0);
-                    MeleeDBonus = wo.Values(DoubleValueKey.MeleeDefenseBonus, (double)0.0);	// 29
-                    MissileDBonus = wo.Values(DoubleValueKey.MissileDBonus, (double)0.0); // 149
-                    Variance = wo.Values((DoubleValueKey)167772171, (double)0.0);
+                    MeleeDBonus = wo.Values(DoubleValueKey.MeleeDefenseBonus, 0.0);	// 29
+                    MissileDBonus = wo.Values(DoubleValueKey.MissileDBonus, 0.0); // 149
+                    Variance = wo.Values((DoubleValueKey)167772171, 0.0);
                 }
 
                 Stack = wo.Values(LongValueKey.StackCount, 1);

@@ -53,8 +53,7 @@ namespace EvviBex
         /// <param name="guid">The ID of the item.</param>
         public void requestPrint( int guid )
         {
-            Decal.Adapter.Wrappers.WorldObject wo;
-            wo = PluginCore.Instance.worldFilter[guid];
+            Decal.Adapter.Wrappers.WorldObject wo = PluginCore.Instance.worldFilter[guid];
 
             if ( wo != null ) {
                 // Objects that already have ID data are printed at once and are never queued.
@@ -79,8 +78,7 @@ namespace EvviBex
         /// <param name="guid">The ID of the Decal wrapper object for the item.</param>
         private void print( int guid )
         {
-            Decal.Adapter.Wrappers.WorldObject wo;
-            wo = PluginCore.Instance.worldFilter[guid];
+            Decal.Adapter.Wrappers.WorldObject wo = PluginCore.Instance.worldFilter[guid];
 
             // If ID data still isn't present when the notice arrives, nothing is printed and the
             // guid is not queued again.
